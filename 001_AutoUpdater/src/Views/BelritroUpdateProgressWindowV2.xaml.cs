@@ -1,7 +1,6 @@
 using AutoUpdater.Models;
 using AutoUpdater.Utiles;
 using AutoUpdater.Utils;
-using MaterialDesignExtensions.Controls;
 using Microsoft.VisualBasic;
 using Newtonsoft.Json;
 using NLog;
