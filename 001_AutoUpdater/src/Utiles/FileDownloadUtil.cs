@@ -47,29 +47,29 @@ namespace AutoUpdater.Utiles
         /// </summary>
         public void Download()
         {
-            string error;
             try
             {
                 log.Info("下载文件：" + url + "至" + downloadPath);
-                error = !string.IsNullOrEmpty(curlPath) && File.Exists(curlPath) ? CurlDownload() : HttpDownload();
+                if (!string.IsNullOrEmpty(curlPath) && File.Exists(curlPath))
+                {
+                    CurlDownload();
+                }
+                else
+                {
+                    HttpDownload();
+                }
             }
             catch (Exception ex)
             {
-                error = ex.Message;
+                log.Info(ex, "下载失败");
+                DownloadFinish?.Invoke(false, downloadPath, fileId, ex.Message);
+                return;
             }
-            if (error == null)
-            {
-                log.Info("下载成功：" + downloadPath);
-                DownloadFinish?.Invoke(true, downloadPath, fileId);
-            }
-            else
-            {
-                log.Info("下载失败：" + error);
-                DownloadFinish?.Invoke(false, downloadPath, fileId, error);
-            }
+            log.Info("下载成功：" + downloadPath);
+            DownloadFinish?.Invoke(true, downloadPath, fileId);
         }
 
-        private string HttpDownload()
+        private void HttpDownload()
         {
             using (var client = new HttpClient())
             using (var response = client.Send(new HttpRequestMessage(HttpMethod.Get, url), HttpCompletionOption.ResponseHeadersRead))
@@ -93,10 +93,9 @@ namespace AutoUpdater.Utiles
                     }
                 }
             }
-            return null;
         }
 
-        private string CurlDownload()
+        private void CurlDownload()
         {
             var startInfo = new ProcessStartInfo(curlPath)
             {
@@ -134,10 +133,9 @@ namespace AutoUpdater.Utiles
                 process.WaitForExit();
                 if (process.ExitCode != 0)
                 {
-                    return $"curl exit code {process.ExitCode}: {lastLine}";
+                    throw new Exception($"curl exit code {process.ExitCode}: {lastLine}");
                 }
             }
-            return null;
         }
 
         private void ReportProgress(int progress)
