@@ -87,20 +87,20 @@ internal class Program
     private static void SilentUpdate(UpdateConfig updateConfig)
     {
         log.Info("开始静默更新");
-        WebClient client = new WebClient();
-        var url = updateConfig.updateInfo.url;
-        var curDir = Environment.CurrentDirectory;
-        var fileId = Path.Combine(curDir,"update.zip");
-        log.Info("下载更新文件...");
-        client.DownloadFile(url, fileId);
-        log.Info("文件下载成功：" + fileId);
-        var tempDir = Path.Combine(curDir, "temp");
-        if (!Directory.Exists(tempDir))
-        {
-            Directory.CreateDirectory(tempDir);
-        }
         try
         {
+            using WebClient client = new WebClient();
+            var url = updateConfig.updateInfo.url;
+            var curDir = Environment.CurrentDirectory;
+            var fileId = Path.Combine(curDir,"update.zip");
+            log.Info("下载更新文件...");
+            client.DownloadFile(url, fileId);
+            log.Info("文件下载成功：" + fileId);
+            var tempDir = Path.Combine(curDir, "temp");
+            if (!Directory.Exists(tempDir))
+            {
+                Directory.CreateDirectory(tempDir);
+            }
             log.Info("解压更新包");
             //解压
             FileUtil.UnZipFile(fileId, tempDir);

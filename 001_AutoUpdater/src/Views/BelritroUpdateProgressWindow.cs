@@ -78,7 +78,6 @@ namespace AutoUpdater.Views
                 }
 
                 KillMainProcess();
-                FileClean();
                 return true;
             });
         }
@@ -186,28 +185,29 @@ namespace AutoUpdater.Views
             });
             if (await Task.Run(() =>
             {
-                var result = e.Result;
-                var path = Environment.CurrentDirectory;
-                string zipPath = Path.Combine(path, "update.zip");
-                using (BinaryWriter writer = new BinaryWriter(new FileStream(zipPath, FileMode.Create)))
-                {
-                    writer.Write(result);
-                    writer.Flush();
-                }
-
-                string filePath = Path.Combine(path, "temp");
-                if (!Directory.Exists(filePath))
-                {
-                    Directory.CreateDirectory(filePath);
-                }
                 try
                 {
+                    var result = e.Result;
+                    var path = Environment.CurrentDirectory;
+                    string zipPath = Path.Combine(path, "update.zip");
+                    using (BinaryWriter writer = new BinaryWriter(new FileStream(zipPath, FileMode.Create)))
+                    {
+                        writer.Write(result);
+                        writer.Flush();
+                    }
+
+                    string filePath = Path.Combine(path, "temp");
+                    if (!Directory.Exists(filePath))
+                    {
+                        Directory.CreateDirectory(filePath);
+                    }
                     log.Info("解压更新包");
                     UnZipFile(zipPath, filePath);
                     log.Info("解压更新包完成");
                     string subAppPath = Path.Combine(filePath, @"App\");
                     if (Directory.Exists(subAppPath))
                     {
+                        FileClean();
                         log.Info("开始拷贝目录：" + subAppPath + "至" + appUpdateInfo.appDir);
 
                         CopyDirectory(subAppPath, appUpdateInfo.appDir, (process) =>
@@ -305,7 +305,7 @@ namespace AutoUpdater.Views
             try
             {
 
-                if (!string.IsNullOrWhiteSpace(appUpdateInfo.iconPath) && File.Exists(appUpdateInfo.iconPath))
+                if (!string.IsNullOrWhiteSpace(appUpdateInfo.iconPath) && File.Exists(Path.Combine(appUpdateInfo.appDir, appUpdateInfo.iconPath)))
                 {
                     string srcExeFile = Path.Combine(appUpdateInfo.appDir, appUpdateInfo.callExeName + ".exe");
                     string srcIconFile = Path.Combine(appUpdateInfo.appDir, appUpdateInfo.iconPath);
@@ -441,9 +441,9 @@ namespace AutoUpdater.Views
                 FastZip f = new FastZip(new FastZipEvents());
                 f.ExtractZip(zipFilePath, targetDir, "");
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                MessageBox.Show(e.Message);
+                throw;
             }
         }
 

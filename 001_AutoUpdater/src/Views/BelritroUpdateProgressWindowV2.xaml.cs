@@ -399,7 +399,7 @@ namespace AutoUpdater.Views
             try
             {
                 log.Info("iconPath:" + appUpdateInfo.iconPath);
-                if (!string.IsNullOrWhiteSpace(appUpdateInfo.iconPath) && File.Exists(appUpdateInfo.iconPath))
+                if (!string.IsNullOrWhiteSpace(appUpdateInfo.iconPath) && File.Exists(Path.Combine(appUpdateInfo.appDir, appUpdateInfo.iconPath)))
                 {
                     var newAppDirParenDir = new DirectoryInfo(appUpdateInfo.appDir).Parent.FullName;
                     var newAppExePath = Path.Combine(newAppDirParenDir, appUpdateInfo.updateInfo.version, appUpdateInfo.callExeName + ".exe");
