@@ -436,15 +436,8 @@ namespace AutoUpdater.Views
         //解压zip包
         private static void UnZipFile(string zipFilePath, string targetDir)
         {
-            try
-            {
-                FastZip f = new FastZip(new FastZipEvents());
-                f.ExtractZip(zipFilePath, targetDir, "");
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            FastZip f = new FastZip(new FastZipEvents());
+            f.ExtractZip(zipFilePath, targetDir, "");
         }
 
 
