@@ -13,7 +13,6 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Threading;
-using System.Windows;
 
 namespace AutoUpdater;
 internal class Program

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.CodeDom.Compiler;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
@@ -12,9 +10,6 @@ using System.Runtime.InteropServices;
 using AutoUpdater.Models;
 using ICSharpCode.SharpZipLib.Zip;
 using AutoUpdater.Utils;
-using System.Windows.Controls;
-using System.Windows.Markup;
-using System.Windows.Threading;
 
 namespace AutoUpdater.Views
 {

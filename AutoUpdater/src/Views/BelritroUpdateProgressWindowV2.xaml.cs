@@ -1,14 +1,11 @@
 using AutoUpdater.Models;
 using AutoUpdater.Utiles;
 using AutoUpdater.Utils;
-using Microsoft.VisualBasic;
-using Newtonsoft.Json;
 using NLog;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Runtime.InteropServices;
 using System.Threading;

@@ -1,16 +1,8 @@
 using System;
-using System.CodeDom.Compiler;
-using System.Linq;
 using System.Text;
 using System.Windows;
-using System.Windows.Controls;
 using System.Runtime.InteropServices;
-using Microsoft.Win32;
 using AutoUpdater.Models;
-using AutoUpdater.Utils;
-using System.Windows.Controls.Primitives;
-using System.Windows.Markup;
-using System.Windows.Threading;
 
 namespace AutoUpdater.Views
 {
