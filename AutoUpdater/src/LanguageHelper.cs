@@ -43,7 +43,7 @@ namespace AutoUpdater
         /// </summary>
         /// <param name="key">key</param>
         /// <returns>value</returns>
-        public static string ShowLanageName(string key)
+        public static string GetLanguageText(string key)
         {
             var dictList = Application.Current.Resources.MergedDictionaries;
             var dict = new ResourceDictionary();

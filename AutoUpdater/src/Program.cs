@@ -31,7 +31,7 @@ internal class Program
         InitializeLogConfig();
         var updateConfigJson = Encoding.UTF8.GetString(Convert.FromBase64String(args[0]));
         var updateConfig = JsonConvert.DeserializeObject<UpdateConfig>(updateConfigJson);
-        CheckRuning(updateConfig.callExeName);
+        CheckRunning(updateConfig.callExeName);
         
 
         var versionInfo = FileVersionInfo.GetVersionInfo(Path.Combine(updateConfig.appDir, updateConfig.callExeName + ".exe"));
@@ -108,17 +108,17 @@ internal class Program
             var tempAppDir = Path.Combine(tempDir, @"App\");
             if (Directory.Exists(tempAppDir))
             {
-                var newAppDirParenDir = new DirectoryInfo(updateConfig.appDir).Parent.FullName;
+                var newAppDirParentDir = new DirectoryInfo(updateConfig.appDir).Parent.FullName;
 
-                log.Info($"开始拷贝目录：{tempAppDir}至{newAppDirParenDir}");
-                FileUtil.CopyDirectory(tempAppDir, newAppDirParenDir, (double process) =>
+                log.Info($"开始拷贝目录：{tempAppDir}至{newAppDirParentDir}");
+                FileUtil.CopyDirectory(tempAppDir, newAppDirParentDir, (double process) =>
                 {
                     log.Info($"文件拷贝:{process}%");
                 });
 
                 //处理本地配置文件
                 var oldConfigFile = Path.Combine(updateConfig.appDir, "config.ini");
-                var newConfigFile = Path.Combine(newAppDirParenDir, updateConfig.updateInfo.version, "config.ini");
+                var newConfigFile = Path.Combine(newAppDirParentDir, updateConfig.updateInfo.version, "config.ini");
                 if (File.Exists(oldConfigFile))
                 {
                     try
@@ -201,7 +201,7 @@ internal class Program
     /// 检索该程序是否已经运行
     /// </summary>
     /// <param name="appName">程序集名称</param>
-    private static void CheckRuning(string appName)
+    private static void CheckRunning(string appName)
     {
         bool createNew;
         mutex = new Mutex(true, appName + "_AutoUpdate", out createNew);

@@ -254,15 +254,15 @@ namespace AutoUpdater.Views
                     try
                     {
                         var relativePath = MakeRelativePath(tempAppDir, file);
-                        var tartgetFile = Path.Combine(appUpdateInfo.appDir, relativePath);
-                        if (File.Exists(tartgetFile))
+                        var targetFile = Path.Combine(appUpdateInfo.appDir, relativePath);
+                        if (File.Exists(targetFile))
                         {
                             var tempMd5 = SafeUtil.GetMD5HashFromFile(file);
-                            var targetMd5 = SafeUtil.GetMD5HashFromFile(tartgetFile);
+                            var targetMd5 = SafeUtil.GetMD5HashFromFile(targetFile);
                             if (tempMd5 != targetMd5)
                             {
                                 log.Info("文件" + file + "校验失败,正在尝试修复");
-                                File.Copy(file, tartgetFile, true);
+                                File.Copy(file, targetFile, true);
                                 log.Info("文件" + file + "修复成功");
                             }
                             else
@@ -273,7 +273,7 @@ namespace AutoUpdater.Views
                         }
                         else
                         {
-                            File.Copy(file, tartgetFile);
+                            File.Copy(file, targetFile);
                         }
                     }
                     catch (Exception e)
@@ -444,12 +444,12 @@ namespace AutoUpdater.Views
         /// 跟新进度条
         /// </summary>
         /// <param name="percentage"></param>
-        /// <param name="statusContetn"></param>
-        private void UpdateProcessStatus(int percentage, string statusContetn)
+        /// <param name="statusContent"></param>
+        private void UpdateProcessStatus(int percentage, string statusContent)
         {
             this.Dispatcher.Invoke(() =>
             {
-                progress_txt.Text = statusContetn;
+                progress_txt.Text = statusContent;
                 progress_value.Text = string.Format("{0}%", percentage);
                 progress.Value = percentage;
             });

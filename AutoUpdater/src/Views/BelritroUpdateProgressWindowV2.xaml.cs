@@ -23,12 +23,12 @@ namespace AutoUpdater.Views
         private UpdateConfig appUpdateInfo;
         public const int WM_CLOSE = 0x0010;
         //下载器中文介绍
-        string Common_UpInitialization = LanguageHelper.ShowLanageName("Common_UpInitialization");
-        string Common_FileDownFail = LanguageHelper.ShowLanageName("Common_FileDownFail");
-        string Common_FileCopy = LanguageHelper.ShowLanageName("Common_FileCopy");
-        string Common_KernelDownFail = LanguageHelper.ShowLanageName("Common_KernelDownFail");
-        string Common_FileDownload = LanguageHelper.ShowLanageName("Common_FileDownload");
-        string Common_KernelDownload= LanguageHelper.ShowLanageName("Common_KernelDownload");
+        string Common_UpInitialization = LanguageHelper.GetLanguageText("Common_UpInitialization");
+        string Common_FileDownFail = LanguageHelper.GetLanguageText("Common_FileDownFail");
+        string Common_FileCopy = LanguageHelper.GetLanguageText("Common_FileCopy");
+        string Common_KernelDownFail = LanguageHelper.GetLanguageText("Common_KernelDownFail");
+        string Common_FileDownload = LanguageHelper.GetLanguageText("Common_FileDownload");
+        string Common_KernelDownload= LanguageHelper.GetLanguageText("Common_KernelDownload");
 
         [DllImport("user32.dll", EntryPoint = "SendMessage")]
         public static extern int SendMessage(IntPtr hWnd, int Msg, int wParam, int lParam);
@@ -228,10 +228,10 @@ namespace AutoUpdater.Views
                        var tempAppDir = Path.Combine(tempDir, @"App\");
                        if (Directory.Exists(tempAppDir))
                        {
-                           var newAppDirParenDir = new DirectoryInfo(appUpdateInfo.appDir).Parent.FullName;
+                           var newAppDirParentDir = new DirectoryInfo(appUpdateInfo.appDir).Parent.FullName;
 
-                           log.Info($"开始拷贝目录：{tempAppDir}至{newAppDirParenDir}");
-                           FileUtil.CopyDirectory(tempAppDir, newAppDirParenDir, (double process) =>
+                           log.Info($"开始拷贝目录：{tempAppDir}至{newAppDirParentDir}");
+                           FileUtil.CopyDirectory(tempAppDir, newAppDirParentDir, (double process) =>
                            {
                                //下载文件推送到新版本更新
                                UpdateProcessStatus((int)(process / 2) + 50, Common_FileCopy + ":");
@@ -239,7 +239,7 @@ namespace AutoUpdater.Views
 
                            //处理本地配置文件
                            var oldConfigFile = Path.Combine(appUpdateInfo.appDir, "config.ini");
-                           var newConfigFile = Path.Combine(newAppDirParenDir, appUpdateInfo.updateInfo.version, "config.ini");
+                           var newConfigFile = Path.Combine(newAppDirParentDir, appUpdateInfo.updateInfo.version, "config.ini");
                            if (File.Exists(oldConfigFile))
                            {
                                try
@@ -253,7 +253,7 @@ namespace AutoUpdater.Views
                                }
                            }
                             var oldbrandFile = Path.Combine(appUpdateInfo.appDir, "brand.ini");
-                            var newbrandFile = Path.Combine(newAppDirParenDir, appUpdateInfo.updateInfo.version, "brand.ini");
+                            var newbrandFile = Path.Combine(newAppDirParentDir, appUpdateInfo.updateInfo.version, "brand.ini");
                             if (File.Exists(oldbrandFile))
                             {
                                 try
@@ -293,12 +293,12 @@ namespace AutoUpdater.Views
                 {
                     log.Info("更新完成");
                     //启动新版本程序
-                    var newAppDirParenDir = new DirectoryInfo(appUpdateInfo.appDir).Parent.FullName;
-                    var executeFile = Path.Combine(newAppDirParenDir, appUpdateInfo.callExeName + ".exe");
+                    var newAppDirParentDir = new DirectoryInfo(appUpdateInfo.appDir).Parent.FullName;
+                    var executeFile = Path.Combine(newAppDirParentDir, appUpdateInfo.callExeName + ".exe");
                     log.Info("启动程序:" + executeFile);
-                    Process.Start(new ProcessStartInfo(executeFile) { UseShellExecute = true, WorkingDirectory = newAppDirParenDir });
+                    Process.Start(new ProcessStartInfo(executeFile) { UseShellExecute = true, WorkingDirectory = newAppDirParentDir });
 
-                    OldVersionClearn();
+                    OldVersionClear();
                     Environment.Exit(-1);
                 }
                 else
@@ -349,15 +349,15 @@ namespace AutoUpdater.Views
                     var tempAppDir = tempDir+ "\\";
                     if (Directory.Exists(tempAppDir))
                     {
-                        var newAppDirParenDir = new DirectoryInfo(appUpdateInfo.appDir).Parent.FullName;
-                        newAppDirParenDir = Path.Combine(newAppDirParenDir, appUpdateInfo.updateInfo.version, "Core");
-                        if (!Directory.Exists(newAppDirParenDir))
+                        var newAppDirParentDir = new DirectoryInfo(appUpdateInfo.appDir).Parent.FullName;
+                        newAppDirParentDir = Path.Combine(newAppDirParentDir, appUpdateInfo.updateInfo.version, "Core");
+                        if (!Directory.Exists(newAppDirParentDir))
                         {
-                            Directory.CreateDirectory(newAppDirParenDir);
+                            Directory.CreateDirectory(newAppDirParentDir);
                         }
 
-                        log.Info($"开始拷贝目录：{tempAppDir}至{newAppDirParenDir}");
-                        FileUtil.CopyDirectory(tempAppDir, newAppDirParenDir, (double process) =>
+                        log.Info($"开始拷贝目录：{tempAppDir}至{newAppDirParentDir}");
+                        FileUtil.CopyDirectory(tempAppDir, newAppDirParentDir, (double process) =>
                         {
                             //下载文件推送到新版本更新
                             UpdateProcessStatus((int)(process / 2) + 50, "内核拷贝:");
@@ -378,12 +378,12 @@ namespace AutoUpdater.Views
             {
                 log.Info("更新完成");
                 
-                var newAppDirParenDir = new DirectoryInfo(appUpdateInfo.appDir).Parent.FullName;
-                var executeFile = Path.Combine(newAppDirParenDir, appUpdateInfo.callExeName + ".exe");
+                var newAppDirParentDir = new DirectoryInfo(appUpdateInfo.appDir).Parent.FullName;
+                var executeFile = Path.Combine(newAppDirParentDir, appUpdateInfo.callExeName + ".exe");
                 log.Info("启动程序:" + executeFile);
-                Process.Start(new ProcessStartInfo(executeFile) { UseShellExecute = true, WorkingDirectory = newAppDirParenDir });
+                Process.Start(new ProcessStartInfo(executeFile) { UseShellExecute = true, WorkingDirectory = newAppDirParentDir });
 
-                OldVersionClearn();
+                OldVersionClear();
                 Environment.Exit(-1);
             }
         }
@@ -398,18 +398,18 @@ namespace AutoUpdater.Views
                 log.Info("iconPath:" + appUpdateInfo.iconPath);
                 if (!string.IsNullOrWhiteSpace(appUpdateInfo.iconPath) && File.Exists(Path.Combine(appUpdateInfo.appDir, appUpdateInfo.iconPath)))
                 {
-                    var newAppDirParenDir = new DirectoryInfo(appUpdateInfo.appDir).Parent.FullName;
-                    var newAppExePath = Path.Combine(newAppDirParenDir, appUpdateInfo.updateInfo.version, appUpdateInfo.callExeName + ".exe");
+                    var newAppDirParentDir = new DirectoryInfo(appUpdateInfo.appDir).Parent.FullName;
+                    var newAppExePath = Path.Combine(newAppDirParentDir, appUpdateInfo.updateInfo.version, appUpdateInfo.callExeName + ".exe");
                     var iconPath=Path.Combine(appUpdateInfo.appDir, appUpdateInfo.iconPath);
                     //替换文件图标
                     TaskbarIconReplace.ReplaceTaskbarIcon(newAppExePath, iconPath);
 
                     //为了解决极速版切换到浏览器时，exe名和应用名称/图标不符，但是我们应用又是用的浏览器exe；所以做此逻辑；
-                    TaskbarIconReplace.ReplaceTaskbarIcon(Path.Combine(newAppDirParenDir, "mainclient.exe"), iconPath);
-                    TaskbarIconReplace.ReplaceTaskbarIcon(Path.Combine(newAppDirParenDir, appUpdateInfo.updateInfo.version, "Core", "mainclient.exe"), iconPath);
+                    TaskbarIconReplace.ReplaceTaskbarIcon(Path.Combine(newAppDirParentDir, "mainclient.exe"), iconPath);
+                    TaskbarIconReplace.ReplaceTaskbarIcon(Path.Combine(newAppDirParentDir, appUpdateInfo.updateInfo.version, "Core", "mainclient.exe"), iconPath);
 
                     //处理报错的文件图标
-                    TaskbarIconReplace.ReplaceTaskbarIcon(Path.Combine(newAppDirParenDir, appUpdateInfo.updateInfo.version, "Clearup.exe"), iconPath);
+                    TaskbarIconReplace.ReplaceTaskbarIcon(Path.Combine(newAppDirParentDir, appUpdateInfo.updateInfo.version, "Clearup.exe"), iconPath);
                     log.Info("替换图标:成功");
                 }
             }
@@ -423,7 +423,7 @@ namespace AutoUpdater.Views
         /// <summary>
         /// 旧版本清理
         /// </summary>
-        private void OldVersionClearn()
+        private void OldVersionClear()
         {
             var dirs = new DirectoryInfo(appUpdateInfo.appDir).Parent.GetDirectories();
             if (!(dirs is null))
@@ -463,11 +463,11 @@ namespace AutoUpdater.Views
             UpdateProcessStatus(progress, Common_KernelDownload + ":");
         }
 
-        private void UpdateProcessStatus(int percentage, string statusContetn)
+        private void UpdateProcessStatus(int percentage, string statusContent)
         {
             this.Dispatcher.Invoke(() =>
             {
-                this.progress_txt.Text = statusContetn;
+                this.progress_txt.Text = statusContent;
                 this.progress_value.Text = string.Format("{0}%", percentage);
                 this.progress.Value = percentage;
             });

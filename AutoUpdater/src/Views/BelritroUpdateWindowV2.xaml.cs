@@ -37,13 +37,13 @@ namespace AutoUpdater.Views
             tbx_des.AppendText("自动升级过程中可能某些杀毒软件会有警告，切记要选择允许，" + Environment.NewLine);
             tbx_des.AppendText("否则有可能导致软件无法正常使用！" + Environment.NewLine);
 
-            bool enablefoce = true;
+            bool enableForce = true;
             if (!string.IsNullOrWhiteSpace(appUpdateConfig.updateInfo.forceVersion) && appUpdateConfig.updateInfo.forceVersion.Contains("~"))
             {
                 string[] versions = appUpdateConfig.updateInfo.forceVersion.Split('~');
-                enablefoce = CompareVersion(versions[0].Trim(), versions[1].Trim(), appUpdateConfig.currentVersion);
+                enableForce = CompareVersion(versions[0].Trim(), versions[1].Trim(), appUpdateConfig.currentVersion);
             }
-            if (appUpdateConfig.updateInfo.forceUpdate && enablefoce)
+            if (appUpdateConfig.updateInfo.forceUpdate && enableForce)
             {
                 this.BtnList.Visibility = Visibility.Hidden;
                 this.NextBtn.Visibility = Visibility.Hidden;

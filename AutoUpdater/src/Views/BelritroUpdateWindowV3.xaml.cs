@@ -24,17 +24,17 @@ namespace AutoUpdater.Views
         private UpdateConfig appUpdateConfig = new UpdateConfig();
 
 
-        string Common_Upgrade = LanguageHelper.ShowLanageName("Common_Upgrade");
+        string Common_Upgrade = LanguageHelper.GetLanguageText("Common_Upgrade");
 
-        string Common_Update = LanguageHelper.ShowLanageName("Common_Update");
-        string Common_Update2 = LanguageHelper.ShowLanageName("Common_Update2");
+        string Common_Update = LanguageHelper.GetLanguageText("Common_Update");
+        string Common_Update2 = LanguageHelper.GetLanguageText("Common_Update2");
 
-        string Common_FReminder = LanguageHelper.ShowLanageName("Common_Service");
-        string Common_Warn1 = LanguageHelper.ShowLanageName("Common_Warn1");
-        string Common_Warn2 = LanguageHelper.ShowLanageName("Common_Warn2");
-        string Common_Break = LanguageHelper.ShowLanageName("Common_Break");
-        string Common_ProxyPanel = LanguageHelper.ShowLanageName("Common_ProxyPanel");
-        string Common_Online = LanguageHelper.ShowLanageName("Common_Online");
+        string Common_FReminder = LanguageHelper.GetLanguageText("Common_Service");
+        string Common_Warn1 = LanguageHelper.GetLanguageText("Common_Warn1");
+        string Common_Warn2 = LanguageHelper.GetLanguageText("Common_Warn2");
+        string Common_Break = LanguageHelper.GetLanguageText("Common_Break");
+        string Common_ProxyPanel = LanguageHelper.GetLanguageText("Common_ProxyPanel");
+        string Common_Online = LanguageHelper.GetLanguageText("Common_Online");
 
         public BelritroUpdateWindowV3(UpdateConfig config)
         {
@@ -45,7 +45,7 @@ namespace AutoUpdater.Views
 
         private void InitializeUIData()
         {
-            UpdradeLabel.Content = Common_Upgrade;
+            UpgradeLabel.Content = Common_Upgrade;
             Update1.Content = Common_Update;
             Update2.Content = Common_Update2;
 
