@@ -48,8 +48,8 @@ namespace AutoUpdater
         {
             if (File.Exists(iniFilePath))
             {
-                int OpStation = WritePrivateProfileString(Section, Key, Value, iniFilePath);
-                if (OpStation == 0)
+                int result = WritePrivateProfileString(Section, Key, Value, iniFilePath);
+                if (result == 0)
                 {
                     return false;
                 }

@@ -91,10 +91,10 @@ internal class Program
             using WebClient client = new WebClient();
             var url = updateConfig.updateInfo.url;
             var curDir = Environment.CurrentDirectory;
-            var fileId = Path.Combine(curDir,"update.zip");
+            var zipPath = Path.Combine(curDir,"update.zip");
             log.Info("下载更新文件...");
-            client.DownloadFile(url, fileId);
-            log.Info("文件下载成功：" + fileId);
+            client.DownloadFile(url, zipPath);
+            log.Info("文件下载成功：" + zipPath);
             var tempDir = Path.Combine(curDir, "temp");
             if (!Directory.Exists(tempDir))
             {
@@ -102,7 +102,7 @@ internal class Program
             }
             log.Info("解压更新包");
             //解压
-            FileUtil.UnZipFile(fileId, tempDir);
+            FileUtil.UnZipFile(zipPath, tempDir);
             log.Info("解压更新包完成");
             //文件替换处理
             var tempAppDir = Path.Combine(tempDir, @"App\");
@@ -111,9 +111,9 @@ internal class Program
                 var newAppDirParentDir = new DirectoryInfo(updateConfig.appDir).Parent.FullName;
 
                 log.Info($"开始拷贝目录：{tempAppDir}至{newAppDirParentDir}");
-                FileUtil.CopyDirectory(tempAppDir, newAppDirParentDir, (double process) =>
+                FileUtil.CopyDirectory(tempAppDir, newAppDirParentDir, (double progress) =>
                 {
-                    log.Info($"文件拷贝:{process}%");
+                    log.Info($"文件拷贝:{progress}%");
                 });
 
                 //处理本地配置文件

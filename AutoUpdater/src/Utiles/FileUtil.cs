@@ -22,8 +22,8 @@ namespace AutoUpdater.Utiles
         /// </summary>
         /// <param name="sourceDirName">源路径</param>
         /// <param name="destDirName">目标路径</param>
-        /// <param name="processAction">进度回调</param>
-        public static void CopyDirectory(string sourceDirName, string destDirName, Action<double> processAction)
+        /// <param name="progressAction">进度回调</param>
+        public static void CopyDirectory(string sourceDirName, string destDirName, Action<double> progressAction)
         {
             string[] files = Directory.GetFiles(sourceDirName, "*", SearchOption.AllDirectories);
             var count = 0.0;
@@ -34,7 +34,7 @@ namespace AutoUpdater.Utiles
                 Directory.CreateDirectory(Path.GetDirectoryName(destFile));
                 File.Copy(file, destFile, true);
                 File.SetAttributes(destFile, FileAttributes.Normal);
-                processAction(count / files.Length * 100);
+                progressAction(count / files.Length * 100);
             }
         }
     }

@@ -37,8 +37,8 @@ namespace AutoUpdater.Views
             await CloseProcess();
             string path = appUpdateInfo.updateInfo.url;
             WebClient client = new WebClient();
-            client.DownloadProgressChanged += UpdateProcess;
-            client.DownloadDataCompleted += Client_DownloadFileCompleted;
+            client.DownloadProgressChanged += UpdateProgress;
+            client.DownloadDataCompleted += Client_DownloadDataCompleted;
             client.DownloadDataAsync(new Uri(path));
         }
 
@@ -54,7 +54,7 @@ namespace AutoUpdater.Views
                 Process[] processes = Process.GetProcessesByName(appUpdateInfo.callExeName);
                 if (processes.Length > 0)
                 {
-                    UpdateProcessStatus( 0, "更新初始化:");
+                    UpdateProgressStatus( 0, "更新初始化:");
                     double i = 0;
                     foreach (Process process in processes)
                     {
@@ -67,7 +67,7 @@ namespace AutoUpdater.Views
                             }
                             i++;
                             int percent = (int)((i / processes.Length) * 100);
-                            UpdateProcessStatus(percent, "更新初始化:");
+                            UpdateProgressStatus(percent, "更新初始化:");
                         }
                     }
                 }
@@ -166,7 +166,7 @@ namespace AutoUpdater.Views
         }
 
 
-        private async void Client_DownloadFileCompleted(object sender, DownloadDataCompletedEventArgs e)
+        private async void Client_DownloadDataCompleted(object sender, DownloadDataCompletedEventArgs e)
         {
             log.Info("更新包下载完成.");
             Task.Run(() =>
@@ -175,7 +175,7 @@ namespace AutoUpdater.Views
                 for (int i = 0; i < 50; i++)
                 {
                     Thread.Sleep(100);
-                    UpdateProcessStatus(i, "文件拷贝:");
+                    UpdateProgressStatus(i, "文件拷贝:");
                 }
             });
             if (await Task.Run(() =>
@@ -205,14 +205,14 @@ namespace AutoUpdater.Views
                         FileClean();
                         log.Info("开始拷贝目录：" + subAppPath + "至" + appUpdateInfo.appDir);
 
-                        CopyDirectory(subAppPath, appUpdateInfo.appDir, (process) =>
+                        CopyDirectory(subAppPath, appUpdateInfo.appDir, (progress) =>
                         {
-                            UpdateProcessStatus((int)process / 2 + 50, "文件拷贝:");//50%-100%
+                            UpdateProgressStatus((int)progress / 2 + 50, "文件拷贝:");//50%-100%
                         });
                     }
 
                     IconReplace();
-                    UpdateProcessStatus(100, "文件拷贝:");
+                    UpdateProgressStatus(100, "文件拷贝:");
                 }
                 catch (Exception ee)
                 {
@@ -240,7 +240,7 @@ namespace AutoUpdater.Views
         /// <returns></returns>
         private Task<bool> CheckFiles()
         {
-            UpdateProcessStatus(0,"文件校验:");
+            UpdateProgressStatus(0,"文件校验:");
             return Task.Run(() =>
             {
 
@@ -284,7 +284,7 @@ namespace AutoUpdater.Views
                     finally
                     {
                         var percent = count / files.Length;
-                        UpdateProcessStatus((int)(percent * 100), "文件校验:");
+                        UpdateProgressStatus((int)(percent * 100), "文件校验:");
                     }
                 }
 
@@ -356,8 +356,8 @@ namespace AutoUpdater.Views
         /// </summary>
         /// <param name="sourceDirName"></param>
         /// <param name="destDirName"></param>
-        /// <param name="processAction"></param>
-        private static void CopyDirectory(string sourceDirName, string destDirName, Action<double> processAction)
+        /// <param name="progressAction"></param>
+        private static void CopyDirectory(string sourceDirName, string destDirName, Action<double> progressAction)
         {
             try
             {
@@ -387,7 +387,7 @@ namespace AutoUpdater.Views
                         MessageBox.Show(e.Message);
                         continue;
                     }
-                    processAction((percent) * 100);
+                    progressAction((percent) * 100);
                 }
             }
             catch (Exception e)
@@ -436,16 +436,16 @@ namespace AutoUpdater.Views
         }
 
 
-        private void UpdateProcess(object sender, DownloadProgressChangedEventArgs e)
+        private void UpdateProgress(object sender, DownloadProgressChangedEventArgs e)
         {
-            UpdateProcessStatus(e.ProgressPercentage, "文件下载:");
+            UpdateProgressStatus(e.ProgressPercentage, "文件下载:");
         }
         /// <summary>
         /// 跟新进度条
         /// </summary>
         /// <param name="percentage"></param>
         /// <param name="statusContent"></param>
-        private void UpdateProcessStatus(int percentage, string statusContent)
+        private void UpdateProgressStatus(int percentage, string statusContent)
         {
             this.Dispatcher.Invoke(() =>
             {

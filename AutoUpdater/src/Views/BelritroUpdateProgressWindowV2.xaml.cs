@@ -62,7 +62,7 @@ namespace AutoUpdater.Views
                     SearchOption.AllDirectories);
                 var localcurl = Path.Combine(appUpdateInfo.appDir, "NewTools", "curl.exe");
                 FileDownloadUtil client = new FileDownloadUtil(url, curDir, "update.zip", Guid.NewGuid().ToString(), localcurl);
-                client.ProgressChanged += UpdateProcess;
+                client.ProgressChanged += UpdateProgress;
                 client.DownloadFinish += Client_DownloadFileCompleted;
                 client.Download();
 
@@ -80,7 +80,7 @@ namespace AutoUpdater.Views
                 var processes = Process.GetProcessesByName(appUpdateInfo.callExeName);
                 if (processes.Length > 0)
                 {
-                    UpdateProcessStatus(0, Common_UpInitialization + ":");
+                    UpdateProgressStatus(0, Common_UpInitialization + ":");
                     double cnt = 0;
                     foreach (var proc in processes)
                     {
@@ -92,8 +92,8 @@ namespace AutoUpdater.Views
                                 proc.Kill();
                             }
                             cnt++;
-                            int process = (int)((cnt / processes.Length) * 100);
-                            UpdateProcessStatus(process, Common_UpInitialization + ":");
+                            int percent = (int)((cnt / processes.Length) * 100);
+                            UpdateProgressStatus(percent, Common_UpInitialization + ":");
                         }
                     }
                 }
@@ -195,7 +195,7 @@ namespace AutoUpdater.Views
         {
             if (!isSuccess)
             {
-                UpdateProcessStatus(0, Common_FileDownFail + ".");
+                UpdateProgressStatus(0, Common_FileDownFail + ".");
                 return;
             }
             log.Info("更新包下载完成.");
@@ -204,10 +204,10 @@ namespace AutoUpdater.Views
                 for(int i = 0;i< 50; i++)
                 {
                     Thread.Sleep(100);
-                    UpdateProcessStatus(i, Common_FileCopy + ":");
+                    UpdateProgressStatus(i, Common_FileCopy + ":");
                 }
             });
-           var haveParsentError = await Task.Run(() =>
+           var updateSucceeded = await Task.Run(() =>
                {
                    //解压文件
                    var curDir = Environment.CurrentDirectory;
@@ -231,10 +231,10 @@ namespace AutoUpdater.Views
                            var newAppDirParentDir = new DirectoryInfo(appUpdateInfo.appDir).Parent.FullName;
 
                            log.Info($"开始拷贝目录：{tempAppDir}至{newAppDirParentDir}");
-                           FileUtil.CopyDirectory(tempAppDir, newAppDirParentDir, (double process) =>
+                           FileUtil.CopyDirectory(tempAppDir, newAppDirParentDir, (double progress) =>
                            {
                                //下载文件推送到新版本更新
-                               UpdateProcessStatus((int)(process / 2) + 50, Common_FileCopy + ":");
+                               UpdateProgressStatus((int)(progress / 2) + 50, Common_FileCopy + ":");
                            });
 
                            //处理本地配置文件
@@ -277,7 +277,7 @@ namespace AutoUpdater.Views
                        {
                            IconReplace();
                        }
-                       UpdateProcessStatus(100, Common_FileCopy + ":");
+                       UpdateProgressStatus(100, Common_FileCopy + ":");
                    }
                    catch (Exception ex)
                    {
@@ -287,7 +287,7 @@ namespace AutoUpdater.Views
                    }
                    return true;
                });
-            if (haveParsentError)
+            if (updateSucceeded)
             {
                 if (Environment.Is64BitOperatingSystem)
                 {
@@ -305,7 +305,7 @@ namespace AutoUpdater.Views
                 {
                     var localcurl = Path.Combine(appUpdateInfo.appDir, "NewTools", "curl.exe");
                     FileDownloadUtil client2 = new FileDownloadUtil("https://downloads.updates.example/Core-32.zip", Environment.CurrentDirectory, "Core.zip", Guid.NewGuid().ToString(), localcurl);
-                    client2.ProgressChanged += UpdateProcessCore;
+                    client2.ProgressChanged += UpdateProgressCore;
                     client2.DownloadFinish += Client_DownloadCoreFileCompleted;
                     client2.Download();
                 }
@@ -316,7 +316,7 @@ namespace AutoUpdater.Views
         {
             if (!isSuccess)
             {
-                UpdateProcessStatus(0, Common_KernelDownFail + ".");
+                UpdateProgressStatus(0, Common_KernelDownFail + ".");
                 return;
             }
             log.Info("内核下载完成.");
@@ -325,10 +325,10 @@ namespace AutoUpdater.Views
                 for (int i = 0; i < 50; i++)
                 {
                     Thread.Sleep(100);
-                    UpdateProcessStatus(i, "内核拷贝:");
+                    UpdateProgressStatus(i, "内核拷贝:");
                 }
             });
-            var haveParsentError = await Task.Run(() =>
+            var updateSucceeded = await Task.Run(() =>
             {
                 //解压文件
                 var curDir = Environment.CurrentDirectory;
@@ -357,14 +357,14 @@ namespace AutoUpdater.Views
                         }
 
                         log.Info($"开始拷贝目录：{tempAppDir}至{newAppDirParentDir}");
-                        FileUtil.CopyDirectory(tempAppDir, newAppDirParentDir, (double process) =>
+                        FileUtil.CopyDirectory(tempAppDir, newAppDirParentDir, (double progress) =>
                         {
                             //下载文件推送到新版本更新
-                            UpdateProcessStatus((int)(process / 2) + 50, "内核拷贝:");
+                            UpdateProgressStatus((int)(progress / 2) + 50, "内核拷贝:");
                         });
                     }
                     IconReplace();
-                    UpdateProcessStatus(100, "内核拷贝:");
+                    UpdateProgressStatus(100, "内核拷贝:");
                 }
                 catch (Exception ex)
                 {
@@ -374,7 +374,7 @@ namespace AutoUpdater.Views
                 }
                 return true;
             });
-            if (haveParsentError)
+            if (updateSucceeded)
             {
                 log.Info("更新完成");
                 
@@ -453,17 +453,17 @@ namespace AutoUpdater.Views
         /// 下载进度
         /// </summary>
         /// <param name="progress"></param>
-        private void UpdateProcess(int progress, string fileId)
+        private void UpdateProgress(int progress, string fileId)
         {
-            UpdateProcessStatus(progress, Common_FileDownload + ":");
+            UpdateProgressStatus(progress, Common_FileDownload + ":");
         }
 
-        private void UpdateProcessCore(int progress, string fileId)
+        private void UpdateProgressCore(int progress, string fileId)
         {
-            UpdateProcessStatus(progress, Common_KernelDownload + ":");
+            UpdateProgressStatus(progress, Common_KernelDownload + ":");
         }
 
-        private void UpdateProcessStatus(int percentage, string statusContent)
+        private void UpdateProgressStatus(int percentage, string statusContent)
         {
             this.Dispatcher.Invoke(() =>
             {
