@@ -24,7 +24,7 @@ namespace AutoUpdater
         /// <returns>返回读到的值</returns>
         public static string ReadIniData(string Section, string Key, string NoText, string iniFilePath)
         {
-            if (System.IO.File.Exists(iniFilePath))
+            if (File.Exists(iniFilePath))
             {
                 StringBuilder temp = new StringBuilder(1024);
                 GetPrivateProfileString(Section, Key, NoText, temp, 1024, iniFilePath);

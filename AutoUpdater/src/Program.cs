@@ -45,7 +45,7 @@ internal class Program
         //读取Ini文件里边的语言，实现切换语言
         SetLanguage(updateConfig.appDir);
 
-        if (clientVersion <= (new System.Version("1.9.9.0"))
+        if (clientVersion <= new Version("1.9.9.0")
             && string.Equals(updateConfig.callExeName, "mainclient", StringComparison.CurrentCultureIgnoreCase))
         {
             //老版本升级显示样式

@@ -57,7 +57,6 @@ namespace AutoUpdater.Views
             {
                 //下载路径
                 var curDir = Environment.CurrentDirectory;
-                var zipPath = Path.Combine(curDir, "update.zip");
                 var localcurls = Directory.GetFiles(appUpdateInfo.appDir, "curl.exe",
                     SearchOption.AllDirectories);
                 var localcurl = Path.Combine(appUpdateInfo.appDir, "NewTools", "curl.exe");
@@ -211,7 +210,6 @@ namespace AutoUpdater.Views
                {
                    //解压文件
                    var curDir = Environment.CurrentDirectory;
-                   var zipPath = downloadPath;
 
                    var tempDir = Path.Combine(curDir, "temp");
                    if (!Directory.Exists(tempDir))
@@ -222,7 +220,7 @@ namespace AutoUpdater.Views
                    {
                        log.Info("解压更新包");
                        //解压
-                       FileUtil.UnZipFile(zipPath, tempDir);
+                       FileUtil.UnZipFile(downloadPath, tempDir);
                        log.Info("解压更新包完成");
                        //文件替换处理
                        var tempAppDir = Path.Combine(tempDir, @"App\");
@@ -332,7 +330,6 @@ namespace AutoUpdater.Views
             {
                 //解压文件
                 var curDir = Environment.CurrentDirectory;
-                var zipPath = downloadPath;
 
                 var tempDir = Path.Combine(curDir, "tempCore");
                 if (!Directory.Exists(tempDir))
@@ -343,7 +340,7 @@ namespace AutoUpdater.Views
                 {
                     log.Info("解压更新包");
                     //解压
-                    FileUtil.UnZipFile(zipPath, tempDir);
+                    FileUtil.UnZipFile(downloadPath, tempDir);
                     log.Info("解压更新包完成");
                     //文件替换处理
                     var tempAppDir = tempDir+ "\\";

@@ -98,7 +98,7 @@ namespace AutoUpdater.Views
 
         private void Min_Click(object sender, RoutedEventArgs e)
         {
-            this.WindowState = System.Windows.WindowState.Minimized;
+            this.WindowState = WindowState.Minimized;
         }
     }
 }
